@@ -181,6 +181,8 @@ namespace Jukebox.LimbusCompany
                 13f, TextAlignmentOptions.Center);
             CreateUiButton(parent, IsZh ? "重置位置与大小" : "RESET POSITION & SIZE", new Vector2(0f, -106f), new Vector2(280f, 34f),
                 ResetNowPlayingLayout, 14f);
+            CreateUiButton(parent, IsZh ? "调整曲绘" : "ADJUST COVER", new Vector2(230f, -106f), new Vector2(160f, 34f),
+                EnterNowPlayingMouseAdjust, 14f);
 
             CreateUiLabel(parent, IsZh ? "故障滤镜" : "GLITCH FILTER",
                 new Vector2(0f, -140f), new Vector2(320f, 28f),

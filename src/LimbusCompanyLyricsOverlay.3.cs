@@ -20,7 +20,7 @@ using UnityEngine.UI;
 
 namespace Jukebox.LimbusCompany
 {
-    public class LimbusCompanyLyricsOverlay : MonoBehaviour
+    public partial class LimbusCompanyLyricsOverlay : MonoBehaviour
     {
         private Canvas _canvas;
         private TextMeshProUGUI _text;
@@ -60,21 +60,13 @@ namespace Jukebox.LimbusCompany
         private GameObject _npAdjustHint;
         private Coroutine _cursorRoutine;
         private float _nextBgmPanelRefresh;
-        // 全部已导入的歌（相对 Cybergrind/Music）；_bgmTracks 是当前类别筛选后的曲目。
-        private string[] _bgmAllTracks;
-        // 当前类别筛选后的曲目（相对 Cybergrind/Music）
-        private string[] _bgmTracks;
-        private static readonly Key[] DigitKeys = new Key[]
-        {
-            Key.Digit1, Key.Digit2, Key.Digit3, Key.Digit4, Key.Digit5, Key.Digit6, Key.Digit7, Key.Digit8
-        };
 
         /// <summary>
         /// Falls back to Chinese when settings or the language value is missing; only "zh" in any
         /// case counts.
         /// </summary>
         private static bool IsZh => string.Equals(
-            LimbusCompanyLyrics.Settings?.UiLanguage ?? "zh", "zh",
+            LimbusCompanyLyrics.Settings?.Language ?? "zh", "zh",
             StringComparison.OrdinalIgnoreCase);
         internal void SetNowPlayingAnchorPercent(float x, float y, bool save)
         {

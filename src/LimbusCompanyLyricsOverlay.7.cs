@@ -1,12 +1,8 @@
 using BepInEx;
 using Jukebox;
-using Jukebox.AssetManagement;
 using System.Collections.Generic;
 using System.Reflection;
-using DarkTonic.MasterAudio;
 using UnityEngine;
-using JukeboxCore.UI;
-using UniLinq;
 using Jukebox.LimbusCompany;
 
 namespace Jukebox.LimbusCompany
@@ -607,14 +603,6 @@ namespace Jukebox.LimbusCompany
 
         private static float RandomRange(float min, float max)
             => min + UnityEngine.Random.value * (max - min);
-
-        // 围绕哪些矩形求最优位置：歌词残影 + 近 4 秒已摆过的歌词框 + 当前翻译。
-        private struct AvoidBox
-        {
-            public Vector2 Position;
-            public Vector2 Half;
-            public float Angle;
-        }
 
         private List<AvoidBox> CollectAvoidBoxes()
         {
