@@ -47,8 +47,10 @@ namespace Jukebox.LimbusCompany
             GameObject rowObj = new("LimbusNowPlaying", typeof(RectTransform));
             RectTransform row = rowObj.GetComponent<RectTransform>();
             row.SetParent(_canvas.transform, false);
-            row.anchorMin = new Vector2(0.5f, 0.5f);
-            row.anchorMax = new Vector2(0.5f, 0.5f);
+            // Anchored at the left edge's middle: UpdateNowPlayingPanel measures X from the left
+            // and Y from the centre.
+            row.anchorMin = new Vector2(0f, 0.5f);
+            row.anchorMax = new Vector2(0f, 0.5f);
             row.pivot = new Vector2(0.5f, 0.5f);
             row.sizeDelta = new Vector2(500f, 220f);
             row.anchoredPosition = Vector2.zero;

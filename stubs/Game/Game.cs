@@ -89,7 +89,7 @@ public class MusicChanger : MonoBehaviour
 
 public static class SceneHelper
 {
-    public static string CurrentScene { get; private set; }
+    public static string CurrentScene => SceneManager.GetActiveScene().name;
 
     /// <summary>
     /// A level gets the player, camera, guns, options, time controller, state manager and a
@@ -98,7 +98,6 @@ public static class SceneHelper
     /// </summary>
     public static void LoadScene(string sceneName)
     {
-        CurrentScene = sceneName;
         SceneManager.LoadScene(sceneName, () =>
         {
             if (sceneName == "Main Menu") return;

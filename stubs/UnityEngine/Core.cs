@@ -461,6 +461,18 @@ namespace UnityEngine
     /// </summary>
     public static class EngineLoop
     {
+        /// <summary>Destroys every game object, kept ones included, and starts over in an unnamed scene.</summary>
+        public static void Reset()
+        {
+            foreach (GameObject go in Object.Live.OfType<GameObject>().ToArray())
+                if (go.transform.parent == null) go.DestroyNow();
+            SceneManager.LoadScene(string.Empty);
+            Time.timeScale = 1f;
+            Cursor.lockState = CursorLockMode.Locked;
+            Cursor.visible = false;
+            InputSystem.Keyboard.current.EndFrame();
+        }
+
         public static void RunFrame(float deltaTime = 1f / 60f)
         {
             Time.Advance(deltaTime);
