@@ -72,6 +72,8 @@ private UnityEngine.UI.Button CreateUiButton(RectTransform parent, string text, 
             _bgmPauseLabel = null;
             _npSizeSlider = null;
             _npSizeValueText = null;
+            // The new labels start blank, so their cached texts are dropped with them.
+            _bgmLastStatusText = _bgmLastTimeText = _bgmLastPauseText = null;
             if (_bgmUiRoot != null)
             {
                 // Destroy only takes effect at the end of the frame, so the old root is hidden

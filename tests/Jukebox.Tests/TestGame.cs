@@ -22,10 +22,11 @@ namespace Jukebox.Tests
         public string Music => Path.Combine(Dir, "Cybergrind", "Music");
         public string ConfigFile => Path.Combine(Dir, "BepInEx", "config", "LimbusCompany", "lyric_config.json");
 
-        /// <summary>Writes the given settings (config keys) before the start, then starts the plug-in.</summary>
-        public TestGame(object settings = null)
+        /// <summary>Writes the given settings (config keys) and songs before the start, then starts the plug-in.</summary>
+        public TestGame(object settings = null, params string[] songs)
         {
             Directory.CreateDirectory(Music);
+            foreach (string song in songs) Song(song);
             if (settings != null)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
