@@ -471,6 +471,7 @@ namespace UnityEngine
             Cursor.lockState = CursorLockMode.Locked;
             Cursor.visible = false;
             InputSystem.Keyboard.current.EndFrame();
+            Debug.Exceptions.Clear();
         }
 
         public static void RunFrame(float deltaTime = 1f / 60f)

@@ -29,6 +29,7 @@ namespace Jukebox.Tests
             Assert.Equal(paused, MonoSingleton<OptionsManager>.Instance.paused);
             Assert.Equal(paused, MonoSingleton<GameStateManager>.Instance.IsStateActive("lccb_f5_menu"));
             Assert.Equal(paused, game.Screen().Contains("button \"MUSIC\""));
+            Assert.Equal(paused, Object.FindObjectOfType<UnityEngine.EventSystems.EventSystem>() != null);
         }
 
         [Fact]

@@ -134,7 +134,7 @@ namespace Jukebox.Tests
         }
 
         [Fact]
-        public void AnEditToTheConfigFileRestylesTheLineWithinASecond()
+        public void AConfigFileEditRestylesTheLineWithinASecondAndASettingsPanelChangeAtOnce()
         {
             using var game = Playing(null);
             game.Run("frames 90");
@@ -144,6 +144,9 @@ namespace Jukebox.Tests
             File.SetLastWriteTimeUtc(game.ConfigFile, System.DateTime.UtcNow.AddSeconds(5));
             game.Run("frames 70");
             Assert.Equal(64f, Line.fontSize);
+
+            game.Run("menu", "frames 61", "click SETTINGS", "click TEXT", "input 2 50");
+            Assert.Equal(50f, Line.fontSize);
         }
     }
 }

@@ -66,9 +66,11 @@ namespace Jukebox.Tests
 
         public static T Find<T>(string name) where T : Component => Object.FindObjectsOfType<T>().FirstOrDefault(c => c.name == name);
 
+        /// <summary>Also fails the test when a behaviour or coroutine threw during it.</summary>
         public void Dispose()
         {
             try { Directory.Delete(Dir, true); } catch (IOException) { }
+            Assert.Empty(UnityEngine.Debug.Exceptions);
         }
     }
 }
