@@ -40,8 +40,6 @@ namespace UnityEngine
             PendingDestroy.Add(obj);
         }
 
-        public static void DestroyImmediate(Object obj) { if (!(obj is null)) obj.DestroyNow(); }
-
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -350,7 +348,6 @@ namespace UnityEngine
         private Quaternion _localRotation = Quaternion.identity;
 
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value.x, value.y, value.z); }
 
@@ -384,7 +381,6 @@ namespace UnityEngine
             children.AddRange(old.children);
             foreach (Transform c in children) c._parent = this;
             localScale = old.localScale;
-            localPosition = old.localPosition;
             _localRotation = old._localRotation;
         }
 
@@ -398,7 +394,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
     }
 
     public static class Debug
@@ -406,9 +401,7 @@ namespace UnityEngine
         /// <summary>Exceptions raised by behaviours and coroutines, as the engine's console would show them.</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
 
         public static void LogException(Exception ex)
         {

@@ -82,11 +82,8 @@ namespace UnityEngine
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetColor(string name, Color value) => _values[name] = value;
         public void SetFloat(string name, float value) => _values[name] = value;
-        public Color GetColor(string name) => _values.TryGetValue(name, out object v) && v is Color c ? c : Color.clear;
-        public float GetFloat(string name) => _values.TryGetValue(name, out object v) && v is float f ? f : 0f;
     }
 
     public sealed class Mesh : Object
