@@ -24,7 +24,9 @@ namespace Jukebox.LimbusCompany
         private float _pendingAt;
         private Vector2 _lastBasePosition;
         private Vector2 _lastHalfExtents;
+#pragma warning disable CS0414 // written by the placement code, read by nothing yet
         private bool _hasLastPosition;
+#pragma warning restore CS0414
 
         // 翻译行
         private RectTransform _transRect;
