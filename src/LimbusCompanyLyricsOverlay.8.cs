@@ -452,8 +452,24 @@ namespace Jukebox.LimbusCompany
             float height = rect.height > 0f ? rect.height : Screen.height;
 
             // 翻译只放在独立随机区间, 与当前主歌词重叠时挪到其上方。
+            // The other modes start from that candidate: auto resolves it against recent lines and
+            // the main line; mirror, below and custom follow the main line while one shows.
             Vector2 position = RandomTranslationPosition(s, width, height);
-            if (_shownText is not null && RectOverlaps(
+            string mode = LimbusCompanyLyricsSettings.NormalizeMode(s.AntiOverlapMode);
+            if (mode == "auto")
+            {
+                position = ResolvePosition(position, _transHalfExtents, _transAngle,
+                    _shownText is not null, _mainCurrentPosition, _halfExtents, _lineAngle);
+            }
+            else if (mode != "strict" && _shownText is not null)
+            {
+                float belowY = RotatedHalf(_halfExtents, _lineAngle).y + RotatedHalf(_transHalfExtents, _transAngle).y + 24f;
+                position = mode == "mirror" ? -_mainCurrentPosition
+                    : mode == "below" ? _mainCurrentPosition - new Vector2(0f, belowY)
+                    : _mainCurrentPosition + new Vector2(s.CustomOffsetX, s.CustomOffsetY);
+                position = ClampToScreen(position, _transHalfExtents, _transAngle);
+            }
+            else if (_shownText is not null && RectOverlaps(
                 position, _transHalfExtents, _transAngle,
                 _mainCurrentPosition, _halfExtents, _lineAngle, 12f))
             {

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using Jukebox.LimbusCompany;
 using Jukebox.UI.Subtitles;
+using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -85,18 +86,36 @@ namespace Jukebox.Tests
         }
 
         [Fact]
-        public void TranslationSidecarShowsASecondLineClearOfTheMainOne()
+        public void TranslationSidecarShowsASecondLinePlacedByTheAntiOverlapMode()
         {
-            using var game = new TestGame();
+            using var game = new TestGame(new { random_angle = false, random_position = false, pos_x_min = 70, pos_x_max = 70, pos_y_min = 50, pos_y_max = 50, custom_offset_x = 300, custom_offset_y = -200 });
             string song = game.Song("song.wav", srt: TestGame.TwoLines);
             File.WriteAllText(Path.Combine(game.Music, "song.zh.srt"), "1\n00:00:01,000 --> 00:00:03,000\n第一行\n");
             game.Run("scene Endless", "play song.wav", "frames 80");
             Assert.Equal("第一行", Translation.text);
             Assert.Equal(1f, Alpha(Translation));
             Vector2 main = Line.rectTransform.anchoredPosition, trans = Translation.rectTransform.anchoredPosition;
-            bool apart = Mathf.Abs(main.x - trans.x) >= (Line.preferredWidth + Translation.preferredWidth) / 2f
-                || Mathf.Abs(main.y - trans.y) >= (Line.preferredHeight + Translation.preferredHeight) / 2f;
-            Assert.True(apart, $"main {main} translation {trans}");
+            float mainHalf = Line.preferredHeight / 2f, transHalf = Translation.preferredHeight / 2f;
+            void AssertApart()
+            {
+                trans = Translation.rectTransform.anchoredPosition;
+                bool apart = Mathf.Abs(main.x - trans.x) >= (Line.preferredWidth + Translation.preferredWidth) / 2f
+                    || Mathf.Abs(main.y - trans.y) >= mainHalf + transHalf;
+                Assert.True(apart, $"main {main} translation {trans}");
+            }
+            AssertApart();
+
+            game.Run("menu", "frames 2", "click SETTINGS", "click TRANS", "click STRICT", "frames 1");
+            Assert.Equal("auto", game.Saved("anti_overlap_mode").Value<string>());
+            AssertApart();
+            game.Run("click AUTO", "frames 1");
+            Assert.Equal(-main, Translation.rectTransform.anchoredPosition);
+            game.Run("click MIRROR", "frames 1");
+            trans = Translation.rectTransform.anchoredPosition;
+            Assert.Equal(main.x, trans.x);
+            Assert.InRange(main.y - mainHalf - (trans.y + transHalf), 24f, 32f);
+            game.Run("click BELOW", "frames 1");
+            Assert.Equal(main + new Vector2(300f, -200f), Translation.rectTransform.anchoredPosition);
         }
 
         [Theory]
@@ -136,14 +155,16 @@ namespace Jukebox.Tests
         [Fact]
         public void AConfigFileEditRestylesTheLineWithinASecondAndASettingsPanelChangeAtOnce()
         {
-            using var game = Playing(null);
+            using var game = Playing(new { position_anchor = "top-left", random_angle = false, font_size = 40 });
             game.Run("frames 90");
             Assert.Equal(40f, Line.fontSize);
-            string text = File.ReadAllText(game.ConfigFile).Replace("\"font_size\": 40.0", "\"font_size\": 64.0");
+            string text = File.ReadAllText(game.ConfigFile).Replace("\"font_size\": 40", "\"font_size\": 64");
             File.WriteAllText(game.ConfigFile, text);
             File.SetLastWriteTimeUtc(game.ConfigFile, System.DateTime.UtcNow.AddSeconds(5));
             game.Run("frames 70");
             Assert.Equal(64f, Line.fontSize);
+            Vector2 anchor = new Vector2(-960f + Line.preferredWidth / 2f + 16f, 540f - Line.preferredHeight / 2f - 16f);
+            Assert.Equal(anchor, Line.rectTransform.anchoredPosition);
 
             game.Run("menu", "frames 61", "click SETTINGS", "click TEXT", "input 2 50");
             Assert.Equal(50f, Line.fontSize);
