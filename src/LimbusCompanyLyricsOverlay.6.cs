@@ -302,8 +302,11 @@ namespace Jukebox.LimbusCompany
                 float worldWidth = effectiveRect.width > 0f ? effectiveRect.width : Screen.width;
                 float worldHeight = effectiveRect.height > 0f ? effectiveRect.height : Screen.height;
                 // A style change re-rolls the main line's position, because its size may have
-                // changed.
+                // changed. The line's own record is swapped for the new one, so it does not count
+                // against the line.
+                _recent.RemoveAll(p => p.Position == _basePosition);
                 _basePosition = RandomMainPosition(s, worldWidth, worldHeight);
+                AddRecent(_basePosition, _halfExtents, _lineAngle);
                 _mainCurrentPosition = _basePosition;
                 _rect.anchoredPosition = _basePosition;
             }
