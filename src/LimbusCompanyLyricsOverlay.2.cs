@@ -254,6 +254,7 @@ namespace Jukebox.LimbusCompany
             // settings.
             s.CoverSize = Mathf.Clamp(value, 10f, 120f);
             LimbusCompanyLyrics.SaveAllSettings();
+            UpdateNpSizeUi();
             UpdateBgmPanelStatus();
         }
 

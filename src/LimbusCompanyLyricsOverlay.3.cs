@@ -98,6 +98,7 @@ namespace Jukebox.LimbusCompany
             // 10..120.
             settings.CoverSize = Mathf.Clamp(settings.CoverSize + (scroll > 0f ? 2f : -2f), 10f, 120f);
             LimbusCompanyLyrics.SaveAllSettings();
+            UpdateNpSizeUi();
             UpdateBgmPanelStatus();
         }
 
@@ -537,6 +538,7 @@ namespace Jukebox.LimbusCompany
             {
                 settings.CoverSize = Mathf.Clamp(settings.CoverSize + sizeDelta, 10f, 120f);
                 LimbusCompanyLyrics.SaveAllSettings();
+                UpdateNpSizeUi();
                 UpdateBgmPanelStatus();
             }
         }

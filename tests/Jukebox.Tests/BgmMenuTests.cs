@@ -102,6 +102,12 @@ namespace Jukebox.Tests
             game.Run("click PAGE >", "click t9.wav");
             Assert.Equal("t9.wav", game.Saved("bgm_track").Value<string>());
             Assert.Contains("text \"2 / 2\"", game.Screen());
+            game.Run("click A");
+            Assert.Contains("text \"-\"", game.Screen());
+            Assert.DoesNotContain("image PreviewCover", game.Screen());
+            game.Run("click PERSONAL");
+            Assert.Contains("text \"t9\"", game.Screen());
+            Assert.Contains("image PreviewCover sprite 64x32", game.Screen());
 
             game.Run("click >", "click Rock");
             Assert.Contains("text \"Tune\"", game.Screen());
@@ -236,15 +242,23 @@ namespace Jukebox.Tests
             string screen = game.Screen();
             Assert.True(screen.IndexOf("REPLACE LEVEL BGM") < screen.IndexOf("text \"song\" at (857, 540)"), screen);
 
+            void AssertSizeShown(int size)
+            {
+                Assert.Equal(size, game.Saved("cover_size").Value<float>());
+                Assert.Contains($"slider 1 value {size} (10..120)", game.Screen());
+                Assert.Contains($"text \"{size}\"", game.Screen());
+            }
+            game.Run("click DISPLAY", "slide 1 60");
+            AssertSizeShown(60);
             game.Run("drag 192 -108", "scroll 1");
             Assert.Equal(50f, game.Saved("cover_pos_x").Value<float>(), 1);
             Assert.Equal(60f, game.Saved("cover_pos_y").Value<float>(), 1);
-            Assert.Equal(34f, game.Saved("cover_size").Value<float>());
+            AssertSizeShown(62);
 
             game.Run("key P", "key RightArrow", "key LeftShift UpArrow", "key Minus", "key Minus", "key Equals");
             Assert.Equal(51f, game.Saved("cover_pos_x").Value<float>(), 1);
             Assert.Equal(59.75f, game.Saved("cover_pos_y").Value<float>(), 1);
-            Assert.Equal(32f, game.Saved("cover_size").Value<float>());
+            AssertSizeShown(60);
             game.Run("key P", "key RightArrow");
             Assert.Equal(51f, game.Saved("cover_pos_x").Value<float>(), 1);
 
