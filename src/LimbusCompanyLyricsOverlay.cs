@@ -173,6 +173,8 @@ private UnityEngine.UI.Button CreateUiButton(RectTransform parent, string text, 
                 _menuPreviewTitle = "-";
                 _menuPreviewArtist = string.Empty;
                 _menuPreviewSprite = null;
+                // Forgotten with the rest, so the next track is read again even when it is the same one.
+                _menuPreviewPath = null;
             }
             else
             {
