@@ -527,16 +527,16 @@ namespace Jukebox.LimbusCompany
                 if (_recent.Count == 0)
                     return 999999f;
                 Vector2 own = RotatedHalf(half, angle);
-                float best = float.MinValue;
+                float best = float.MaxValue;
                 foreach (RecentPlacement other in _recent)
                 {
                     Vector2 otherHalf = RotatedHalf(other.Half, other.Angle);
                     float gapX = Mathf.Abs(p.x - other.Position.x) - (own.x + otherHalf.x);
                     float gapY = Mathf.Abs(p.y - other.Position.y) - (own.y + otherHalf.y);
                     // Boxes are apart when either axis shows a positive gap, so the larger axis
-                    // gap is the separation.
+                    // gap is the separation. The nearest recent box sets the score.
                     float sep = Mathf.Max(gapX, gapY);
-                    if (sep > best)
+                    if (sep < best)
                         best = sep;
                 }
                 return best;

@@ -116,6 +116,18 @@ namespace Jukebox.Tests
             Assert.InRange(main.y - mainHalf - (trans.y + transHalf), 24f, 32f);
             game.Run("click BELOW", "frames 1");
             Assert.Equal(main + new Vector2(300f, -200f), Translation.rectTransform.anchoredPosition);
+
+            // Auto with a 300 px gap finds no clear spot, so the fourth translation takes the spot
+            // whose nearest recent line is farthest, not the third one's spot from 4 s before.
+            static string Cues(params string[] lines) => string.Concat(lines.Select((l, i) => $"{i + 1}\n00:00:{1 + 4 * i:00},000 --> 00:00:{3 + 4 * i:00},000\n{l}\n\n"));
+            using var crowded = new TestGame(new { anti_overlap_mode = "auto", random_angle = false, random_position = false, avoid_gap = 300, avoid_window = 30 });
+            crowded.Song("song.wav", 16f, Cues("One", "Two", "Three", "Four"));
+            File.WriteAllText(Path.Combine(crowded.Music, "song.zh.srt"), Cues("第一行", "第二行", "第三行", "第四行"));
+            crowded.Run("scene Endless", "play song.wav", "frames 570");
+            Vector2 third = Translation.rectTransform.anchoredPosition;
+            crowded.Run("frames 240");
+            Assert.Equal("第四行", Translation.text);
+            Assert.NotEqual(third, Translation.rectTransform.anchoredPosition);
         }
 
         [Theory]
