@@ -172,7 +172,11 @@ private UnityEngine.UI.Button CreateUiButton(RectTransform parent, string text, 
             {
                 _menuPreviewTitle = "-";
                 _menuPreviewArtist = string.Empty;
+                // The preview owns its sprite and texture, so they are destroyed as they are dropped.
+                if (_menuPreviewSprite != null) UnityEngine.Object.Destroy(_menuPreviewSprite);
+                if (_menuPreviewTexture != null) UnityEngine.Object.Destroy(_menuPreviewTexture);
                 _menuPreviewSprite = null;
+                _menuPreviewTexture = null;
                 // Forgotten with the rest, so the next track is read again even when it is the same one.
                 _menuPreviewPath = null;
             }

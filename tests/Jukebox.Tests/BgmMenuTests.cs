@@ -102,9 +102,11 @@ namespace Jukebox.Tests
             game.Run("click PAGE >", "click t9.wav");
             Assert.Equal("t9.wav", game.Saved("bgm_track").Value<string>());
             Assert.Contains("text \"2 / 2\"", game.Screen());
-            game.Run("click A");
+            Sprite cover = TestGame.Find<UnityEngine.UI.Image>("PreviewCover").sprite;
+            game.Run("click A", "frames 1");
             Assert.Contains("text \"-\"", game.Screen());
             Assert.DoesNotContain("image PreviewCover", game.Screen());
+            Assert.True(cover == null && cover.texture == null, "the dropped cover is destroyed");
             game.Run("click PERSONAL");
             Assert.Contains("text \"t9\"", game.Screen());
             Assert.Contains("image PreviewCover sprite 64x32", game.Screen());
