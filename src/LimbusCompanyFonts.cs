@@ -280,9 +280,10 @@ namespace Jukebox.LimbusCompany
             try
             {
                 // Both characters must be present: one hiragana and one Han ideograph. Fallback
-                // tables are searched, and the atlas is not extended just for this check. A
-                // Korean-only font therefore fails.
-                return font.HasCharacter('\u3042', true, false) && font.HasCharacter('\u4E2D', true, false);
+                // tables are searched, and a dynamic atlas may add them, since one just made from
+                // an OS font starts with an empty character table. A Korean-only font therefore
+                // fails.
+                return font.HasCharacter('\u3042', true, true) && font.HasCharacter('\u4E2D', true, true);
             }
             catch (Exception)
             {

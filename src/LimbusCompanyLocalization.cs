@@ -447,18 +447,26 @@ namespace Jukebox.LimbusCompany
         private void AddInputRow(RectTransform parent, ref float y, float step, string label, string value, Action<float> apply)
         {
             CreateLabel(parent, "Row", label, new Vector2(-140f, y), new Vector2(270f, 28f), 15f, TextAlignmentOptions.Left);
+            string committed = value;
             CreateInput(parent, "Input", value, new Vector2(160f, y), new Vector2(180f, 28f), text =>
             {
                 // When editing ends, a parsable value is applied and saved. Unparsable text saves
-                // nothing and requests a rebuild, which puts the stored value back into the box.
+                // nothing, applies the last committed value again over any live preview, and
+                // requests a rebuild, which puts that value back into the box.
                 // Parsing uses invariant culture with NumberStyles.Float, so "1.5" and "1e2" are
                 // accepted but "1,5" is not.
                 if (float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float parsed))
                 {
                     apply(parsed);
+                    committed = text;
                     LimbusCompanyLyrics.SaveAllSettings();
                 }
-                else _rebuildPending = _panelOpen;
+                else
+                {
+                    if (float.TryParse(committed, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float kept))
+                        apply(kept);
+                    _rebuildPending = _panelOpen;
+                }
             }, text =>
             {
                 // While typing, each parsable intermediate value is applied at once for live

@@ -59,8 +59,9 @@ namespace Jukebox.LimbusCompany
         {
             if (_bgmSource == null || _bgmSource.clip == null) return;
             // The slider value is used directly as seconds, which holds because
-            // UpdateBgmPlaybackUi sets maxValue to the clip length.
-            _bgmSource.time = Mathf.Clamp(value, 0f, _bgmSource.clip.length);
+            // UpdateBgmPlaybackUi sets maxValue to the clip length. The end itself is outside the
+            // clip's playable range, so the right end seeks to its last sample.
+            _bgmSource.time = Mathf.Clamp(value, 0f, Mathf.Max(0f, _bgmSource.clip.length - 1f / _bgmSource.clip.frequency));
         }
 
         private void ToggleBgmPlayback()

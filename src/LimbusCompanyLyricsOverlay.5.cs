@@ -85,13 +85,13 @@ namespace Jukebox.LimbusCompany {
         }
 
         /// <summary>
-        /// Forces the scene scan past its 0.25 s throttle so the first pause covers every matching
-        /// source.
+        /// Forces the scene and MusicManager scans past their 0.25 s throttle so the first pause
+        /// covers every matching source and no destroyed one is left from the cache.
         /// </summary>
         private void PauseGameMusic() {
             RefreshSceneThemeSources(true);
             ForceMusicManagerOff();
-            AudioSource[] active = GetGameMusicThemes();
+            AudioSource[] active = GetGameMusicThemes(true);
             LimbusCompanyLyrics.Log?.LogInfo("暂停关卡 BGM 音源: MusicManager=" + active.Length
                 + ", 场景内主题音源=" + _sceneThemeSources.Count);
             foreach (AudioSource src in active) {
