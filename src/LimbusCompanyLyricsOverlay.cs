@@ -15,13 +15,13 @@ using UnityEngine.UI;
 
 namespace Jukebox.LimbusCompany
 {
-public partial class LimbusCompanyLyricsOverlay : MonoBehaviour
-{
-/// <summary>
-/// Builds a tinted button with a gold outline. Its label is stretched to cover the whole button,
-/// and the font is chosen from the label text.
-/// </summary>
-private UnityEngine.UI.Button CreateUiButton(RectTransform parent, string text, Vector2 position, Vector2 size, Action onClick, float fontSize = 16f, Color? tint = null)
+    public partial class LimbusCompanyLyricsOverlay : MonoBehaviour
+    {
+        /// <summary>
+        /// Builds a tinted button with a gold outline. Its label is stretched to cover the whole button,
+        /// and the font is chosen from the label text.
+        /// </summary>
+        private Button CreateUiButton(RectTransform parent, string text, Vector2 position, Vector2 size, Action onClick, float fontSize = 16f, Color? tint = null)
         {
             RectTransform rect = CreateUiObject("Button", parent, position, size);
             Image image = rect.gameObject.AddComponent<Image>();
@@ -31,17 +31,14 @@ private UnityEngine.UI.Button CreateUiButton(RectTransform parent, string text, 
             outline.effectDistance = new Vector2(1f, -1f);
             Button button = rect.gameObject.AddComponent<Button>();
             button.targetGraphic = image;
-            button.onClick.AddListener(delegate()
-            {
-                onClick();
-            });
-            RectTransform rect2 = CreateUiObject("Label", rect, Vector2.zero, size);
+            button.onClick.AddListener(() => onClick());
+            RectTransform labelRect = CreateUiObject("Label", rect, Vector2.zero, size);
             // Stretch anchors with zero offsets make the label fill the button at any size.
-            rect2.anchorMin = Vector2.zero;
-            rect2.anchorMax = Vector2.one;
-            rect2.offsetMin = Vector2.zero;
-            rect2.offsetMax = Vector2.zero;
-            TextMeshProUGUI label = rect2.gameObject.AddComponent<TextMeshProUGUI>();
+            labelRect.anchorMin = Vector2.zero;
+            labelRect.anchorMax = Vector2.one;
+            labelRect.offsetMin = Vector2.zero;
+            labelRect.offsetMax = Vector2.zero;
+            TextMeshProUGUI label = labelRect.gameObject.AddComponent<TextMeshProUGUI>();
             label.font = LimbusCompanyFonts.MenuFont(text);
             label.fontSize = fontSize;
             label.alignment = TextAlignmentOptions.Center;
@@ -83,47 +80,35 @@ private UnityEngine.UI.Button CreateUiButton(RectTransform parent, string text, 
                 UnityEngine.Object.Destroy(_bgmUiRoot);
                 _bgmUiRoot = null;
             }
-            RectTransform rectTransform = CreateUiObject("BgmUi", _bgmPanelRect, Vector2.zero, new Vector2(1220f, 820f));
-            _bgmUiRoot = rectTransform.gameObject;
-            CreateUiLabel(rectTransform, "JUKEBOX LIMBUSCOMPANY - F5", new Vector2(-180f, 378f), new Vector2(720f, 36f), 24f, TextAlignmentOptions.Center, false);
-            CreateUiButton(rectTransform, "X", new Vector2(570f, 378f), new Vector2(44f, 34f), new Action(CloseBgmPanel), 18f, null);
+            RectTransform uiRoot = CreateUiObject("BgmUi", _bgmPanelRect, Vector2.zero, new Vector2(1220f, 820f));
+            _bgmUiRoot = uiRoot.gameObject;
+            CreateUiLabel(uiRoot, "JUKEBOX LIMBUSCOMPANY - F5", new Vector2(-180f, 378f), new Vector2(720f, 36f), 24f, TextAlignmentOptions.Center, false);
+            CreateUiButton(uiRoot, "X", new Vector2(570f, 378f), new Vector2(44f, 34f), CloseBgmPanel, 18f);
             // Tab order differs from page numbers: music is 0, settings 1, presets 3 and display
             // 2.
-            CreateUiButton(rectTransform, IsZh ? "音乐" : "MUSIC", new Vector2(-530f, 334f), new Vector2(150f, 32f), delegate()
-            {
-                this.SwitchBgmPage(0);
-            }, 15f, null);
-            CreateUiButton(rectTransform, IsZh ? "歌词设置" : "SETTINGS", new Vector2(-370f, 334f), new Vector2(150f, 32f), delegate()
-            {
-                this.SwitchBgmPage(1);
-            }, 15f, null);
-            CreateUiButton(rectTransform, IsZh ? "预设" : "PRESETS", new Vector2(-210f, 334f), new Vector2(150f, 32f), delegate()
-            {
-                this.SwitchBgmPage(3);
-            }, 15f, null);
-            CreateUiButton(rectTransform, IsZh ? "显示" : "DISPLAY", new Vector2(-50f, 334f), new Vector2(150f, 32f), delegate()
-            {
-                this.SwitchBgmPage(2);
-            }, 15f, null);
-            _bgmContent = CreateUiObject("Content", rectTransform, new Vector2(-290f, -20f), new Vector2(640f, 660f));
+            CreateUiButton(uiRoot, IsZh ? "音乐" : "MUSIC", new Vector2(-530f, 334f), new Vector2(150f, 32f), () => SwitchBgmPage(0), 15f);
+            CreateUiButton(uiRoot, IsZh ? "歌词设置" : "SETTINGS", new Vector2(-370f, 334f), new Vector2(150f, 32f), () => SwitchBgmPage(1), 15f);
+            CreateUiButton(uiRoot, IsZh ? "预设" : "PRESETS", new Vector2(-210f, 334f), new Vector2(150f, 32f), () => SwitchBgmPage(3), 15f);
+            CreateUiButton(uiRoot, IsZh ? "显示" : "DISPLAY", new Vector2(-50f, 334f), new Vector2(150f, 32f), () => SwitchBgmPage(2), 15f);
+            _bgmContent = CreateUiObject("Content", uiRoot, new Vector2(-290f, -20f), new Vector2(640f, 660f));
             // Any unknown page number shows the music page.
             switch (_bgmPage)
             {
             case 1:
-                this.BuildBgmSettingsPage(_bgmContent);
+                BuildBgmSettingsPage(_bgmContent);
                 break;
             case 2:
-                this.BuildBgmDisplayPage(_bgmContent);
+                BuildBgmDisplayPage(_bgmContent);
                 break;
             case 3:
-                this.BuildBgmPresetsPage(_bgmContent);
+                BuildBgmPresetsPage(_bgmContent);
                 break;
             default:
-                this.BuildBgmMusicPage(_bgmContent);
+                BuildBgmMusicPage(_bgmContent);
                 break;
             }
-            BuildBgmPreview(rectTransform);
-            _bgmStatus = CreateUiLabel(rectTransform, string.Empty, new Vector2(-290f, -390f), new Vector2(640f, 30f), 15f, TextAlignmentOptions.Center, true);
+            BuildBgmPreview(uiRoot);
+            _bgmStatus = CreateUiLabel(uiRoot, string.Empty, new Vector2(-290f, -390f), new Vector2(640f, 30f), 15f, TextAlignmentOptions.Center, true);
             UpdateBgmPanelStatus();
         }
         
@@ -331,7 +316,7 @@ private UnityEngine.UI.Button CreateUiButton(RectTransform parent, string text, 
                         : $"Category {_bgmSelectedCategory} is empty.\nPut songs in Cybergrind/Music/{_bgmSelectedCategory}.";
                 }
                 CreateUiLabel(parent, emptyMessage, new Vector2(0f, 120f), new Vector2(600f, 80f), 17f, TextAlignmentOptions.Center, true);
-                CreateUiButton(parent, IsZh ? "归还原 BGM" : "RESTORE BGM", new Vector2(0f, -300f), new Vector2(260f, 44f), new Action(RestoreBgmFromUi), 16f, null);
+                CreateUiButton(parent, IsZh ? "归还原 BGM" : "RESTORE BGM", new Vector2(0f, -300f), new Vector2(260f, 44f), RestoreBgmFromUi, 16f);
                 return;
             }
 
@@ -343,38 +328,26 @@ private UnityEngine.UI.Button CreateUiButton(RectTransform parent, string text, 
             // exists.
             int page = Mathf.Clamp(_bgmListOffset / 8, 0, pageCount - 1);
             _bgmListOffset = page * 8;
-            int num = _bgmListOffset;
             for (int i = 0; i < 8; i++)
             {
-                int index = num + i;
+                int index = _bgmListOffset + i;
                 if (index >= _bgmTracks.Length)
                 {
                     break;
                 }
-                // Each button's delegate uses its own copy of the index.
-                int captured = index;
                 bool selected = index == _bgmIndex;
                 // Rows are 46 units apart, from y = 250 for the first row down to y = -72 for the
                 // eighth.
-                CreateUiButton(parent, TrackLabel(_bgmTracks[index]), new Vector2(0f, 250f - (float)i * 46f), new Vector2(600f, 40f), delegate()
-                {
-                    SelectBgmTrack(captured);
-                }, 15f, selected ? new Color(0.24f, 0.20f, 0.08f, 1f) : (Color?)null);
+                CreateUiButton(parent, TrackLabel(_bgmTracks[index]), new Vector2(0f, 250f - i * 46f), new Vector2(600f, 40f), () => SelectBgmTrack(index), 15f, selected ? new Color(0.24f, 0.20f, 0.08f, 1f) : (Color?)null);
             }
-            CreateUiButton(parent, IsZh ? "上一页" : "< PAGE", new Vector2(-190f, -248f), new Vector2(160f, 40f), delegate()
-            {
-                this.ChangeBgmTrackPage(-1);
-            }, 15f, null);
-            CreateUiLabel(parent, (page + 1).ToString() + " / " + pageCount.ToString(), new Vector2(0f, -248f), new Vector2(160f, 30f), 16f, TextAlignmentOptions.Center, false);
-            CreateUiButton(parent, IsZh ? "下一页" : "PAGE >", new Vector2(190f, -248f), new Vector2(160f, 40f), delegate()
-            {
-                this.ChangeBgmTrackPage(1);
-            }, 15f, null);
-            CreateUiButton(parent, IsZh ? "取代关卡 BGM" : "REPLACE LEVEL BGM", new Vector2(-140f, -300f), new Vector2(260f, 44f), new Action(ApplySelectedBgmTrack), 16f, null);
-            CreateUiButton(parent, IsZh ? "归还原 BGM" : "RESTORE BGM", new Vector2(140f, -300f), new Vector2(220f, 44f), new Action(RestoreBgmFromUi), 16f, null);
+            CreateUiButton(parent, IsZh ? "上一页" : "< PAGE", new Vector2(-190f, -248f), new Vector2(160f, 40f), () => ChangeBgmTrackPage(-1), 15f);
+            CreateUiLabel(parent, (page + 1) + " / " + pageCount, new Vector2(0f, -248f), new Vector2(160f, 30f), 16f, TextAlignmentOptions.Center, false);
+            CreateUiButton(parent, IsZh ? "下一页" : "PAGE >", new Vector2(190f, -248f), new Vector2(160f, 40f), () => ChangeBgmTrackPage(1), 15f);
+            CreateUiButton(parent, IsZh ? "取代关卡 BGM" : "REPLACE LEVEL BGM", new Vector2(-140f, -300f), new Vector2(260f, 44f), ApplySelectedBgmTrack, 16f);
+            CreateUiButton(parent, IsZh ? "归还原 BGM" : "RESTORE BGM", new Vector2(140f, -300f), new Vector2(220f, 44f), RestoreBgmFromUi, 16f);
         }
-	    
-private void GetWindowCanvasSize(out float width, out float height)
+
+        private void GetWindowCanvasSize(out float width, out float height)
         {
             width = 1920f;
             height = 1080f;
@@ -411,7 +384,7 @@ private void GetWindowCanvasSize(out float width, out float height)
             }
         }
 
-internal float WindowCanvasScale => _canvas != null && _canvas.scaleFactor > 0.0001f ? _canvas.scaleFactor : 1f;
+        internal float WindowCanvasScale => _canvas != null && _canvas.scaleFactor > 0.0001f ? _canvas.scaleFactor : 1f;
 
         private void UpdateBgmMenuScale()
         {
@@ -479,28 +452,19 @@ internal float WindowCanvasScale => _canvas != null && _canvas.scaleFactor > 0.0
                 bool selected = string.IsNullOrEmpty(category)
                     ? string.IsNullOrEmpty(_bgmSelectedCategory)
                     : string.Equals(category, _bgmSelectedCategory, StringComparison.OrdinalIgnoreCase);
-                CreateUiButton(parent, string.IsNullOrEmpty(category) ? (IsZh ? "个人" : "PERSONAL") : CategoryLabel(category), new Vector2(xs[slot], 288f), new Vector2(140f, 30f), delegate()
-                {
-                    SelectBgmCategory(category);
-                }, 13f, selected ? new Color(0.24f, 0.20f, 0.08f, 1f) : (Color?)null);
+                CreateUiButton(parent, string.IsNullOrEmpty(category) ? (IsZh ? "个人" : "PERSONAL") : CategoryLabel(category), new Vector2(xs[slot], 288f), new Vector2(140f, 30f), () => SelectBgmCategory(category), 13f, selected ? new Color(0.24f, 0.20f, 0.08f, 1f) : (Color?)null);
             }
             // The arrows appear only when the categories don't fit on one page.
             if (pageCount > 1)
             {
-                CreateUiButton(parent, "<", new Vector2(-300f, 288f), new Vector2(30f, 30f), delegate()
-                {
-                    ChangeCategoryPage(-1);
-                }, 16f, null);
-                CreateUiButton(parent, ">", new Vector2(185f, 288f), new Vector2(30f, 30f), delegate()
-                {
-                    ChangeCategoryPage(1);
-                }, 16f, null);
+                CreateUiButton(parent, "<", new Vector2(-300f, 288f), new Vector2(30f, 30f), () => ChangeCategoryPage(-1), 16f);
+                CreateUiButton(parent, ">", new Vector2(185f, 288f), new Vector2(30f, 30f), () => ChangeCategoryPage(1), 16f);
             }
 
             // Deletion is not offered for the personal songs or the OST folder.
             if (!string.IsNullOrEmpty(_bgmSelectedCategory) && !string.Equals(_bgmSelectedCategory, OstFolderName, StringComparison.OrdinalIgnoreCase))
             {
-                CreateUiButton(parent, IsZh ? "删除" : "DEL", new Vector2(235f, 288f), new Vector2(55f, 30f), delegate()
+                CreateUiButton(parent, IsZh ? "删除" : "DEL", new Vector2(235f, 288f), new Vector2(55f, 30f), () =>
                 {
                     _confirmDeleteCategory = true;
                     // The category is fixed at click time, so the confirmation applies to the
@@ -509,14 +473,14 @@ internal float WindowCanvasScale => _canvas != null && _canvas.scaleFactor > 0.0
                     RebuildBgmPanelUi();
                 }, 13f, new Color(0.32f, 0.09f, 0.09f, 1f));
             }
-            CreateUiButton(parent, "+", new Vector2(290f, 288f), new Vector2(40f, 30f), delegate()
+            CreateUiButton(parent, "+", new Vector2(290f, 288f), new Vector2(40f, 30f), () =>
             {
                 _addingCategory = true;
                 // A new input field is created by the rebuild, so the old reference is dropped
                 // here.
                 _categoryNameInput = null;
                 RebuildBgmPanelUi();
-            }, 18f, null);
+            }, 18f);
         }
 
         private void BuildDeleteBgmCategoryRow(RectTransform parent)
@@ -524,13 +488,13 @@ internal float WindowCanvasScale => _canvas != null && _canvas.scaleFactor > 0.0
             string category = CategoryLabel(_categoryPendingDelete ?? string.Empty);
             string question = IsZh ? $"删除 {category} 及其所有歌曲？不可恢复。" : $"Delete {category} and ALL its songs? Permanent.";
             CreateUiLabel(parent, question, new Vector2(-50f, 288f), new Vector2(340f, 30f), 12.5f, TextAlignmentOptions.Center, false);
-            CreateUiButton(parent, IsZh ? "删除" : "DELETE", new Vector2(180f, 288f), new Vector2(80f, 30f), new Action(ConfirmDeleteBgmCategory), 13f, new Color(0.50f, 0.10f, 0.10f, 1f));
-            CreateUiButton(parent, IsZh ? "取消" : "CANCEL", new Vector2(262f, 288f), new Vector2(80f, 30f), delegate()
+            CreateUiButton(parent, IsZh ? "删除" : "DELETE", new Vector2(180f, 288f), new Vector2(80f, 30f), ConfirmDeleteBgmCategory, 13f, new Color(0.50f, 0.10f, 0.10f, 1f));
+            CreateUiButton(parent, IsZh ? "取消" : "CANCEL", new Vector2(262f, 288f), new Vector2(80f, 30f), () =>
             {
                 _confirmDeleteCategory = false;
                 _categoryPendingDelete = null;
                 RebuildBgmPanelUi();
-            }, 13f, null);
+            }, 13f);
         }
 
         private void ConfirmDeleteBgmCategory()
@@ -571,14 +535,14 @@ internal float WindowCanvasScale => _canvas != null && _canvas.scaleFactor > 0.0
         private void BuildAddBgmCategoryRow(RectTransform parent)
         {
             _categoryNameInput = CreateUiInput(parent, string.Empty, new Vector2(-80f, 288f), new Vector2(300f, 30f));
-            CreateUiButton(parent, IsZh ? "添加" : "ADD", new Vector2(140f, 288f), new Vector2(90f, 30f), new Action(ConfirmAddBgmCategory), 14f, null);
-            CreateUiButton(parent, IsZh ? "取消" : "CANCEL", new Vector2(240f, 288f), new Vector2(100f, 30f), delegate()
+            CreateUiButton(parent, IsZh ? "添加" : "ADD", new Vector2(140f, 288f), new Vector2(90f, 30f), ConfirmAddBgmCategory, 14f);
+            CreateUiButton(parent, IsZh ? "取消" : "CANCEL", new Vector2(240f, 288f), new Vector2(100f, 30f), () =>
             {
                 _addingCategory = false;
                 _categoryNameInput = null;
                 _categoryStatusText = null;
                 RebuildBgmPanelUi();
-            }, 14f, null);
+            }, 14f);
             _categoryStatusText = CreateUiLabel(parent, string.Empty, new Vector2(0f, 312f), new Vector2(600f, 22f), 12f, TextAlignmentOptions.Center, false);
         }
 
