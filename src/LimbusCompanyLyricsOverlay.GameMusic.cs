@@ -41,10 +41,10 @@ namespace Jukebox.LimbusCompany {
                 _bgmSource.Stop();
                 // The clip is read before being detached so it can be destroyed afterwards. Stop
                 // comes first so the source is not playing a clip that is being freed.
-                AudioClip cc = _bgmSource.clip;
+                AudioClip clip = _bgmSource.clip;
                 _bgmSource.clip = null;
-                if (cc != null) {
-                    UnityEngine.Object.Destroy(cc);
+                if (clip != null) {
+                    UnityEngine.Object.Destroy(clip);
                 }
             }
             // 恢复关卡自带 BGM：取消静音并恢复播放
@@ -190,11 +190,11 @@ namespace Jukebox.LimbusCompany {
                     if (src == null || src.clip == null) {
                         continue;
                     }
-                    string cn = src.clip.name ?? string.Empty;
+                    string clipName = src.clip.name ?? string.Empty;
                     // Clip names are compared case-insensitively.
-                    bool isMusicByName = cn.Equals("CleanTheme", StringComparison.OrdinalIgnoreCase)
-                        || cn.Equals("BattleTheme", StringComparison.OrdinalIgnoreCase)
-                        || cn.Equals("BossTheme", StringComparison.OrdinalIgnoreCase);
+                    bool isMusicByName = clipName.Equals("CleanTheme", StringComparison.OrdinalIgnoreCase)
+                        || clipName.Equals("BattleTheme", StringComparison.OrdinalIgnoreCase)
+                        || clipName.Equals("BossTheme", StringComparison.OrdinalIgnoreCase);
                     bool isLevelBgm = IsCurrentLevelBgmClip(src.clip);
                     bool isChangerClip = _musicChangerClips.Contains(src.clip);
                     if (!(isMusicByName || isLevelBgm || isChangerClip)) {
@@ -660,7 +660,7 @@ namespace Jukebox.LimbusCompany {
                         continue;
                     }
                     // 打分：当前关卡 BGM 清单命中 > MusicChanger BGM > OST 全局白名单 > 音量 + loop 奖励
-                    string cn = NormalizeBgmName(src.clip.name);
+                    string clipName = NormalizeBgmName(src.clip.name);
                     // Example: a looping level clip at volume 0.5 scores 0.5 + 0.25 + 3 = 3.75. A
                     // non-looping OST clip at 0.04 scores 0.04 and is rejected. A looping
                     // "ambient" changer clip at 0.6 scores 0.6 + 0.25 + 2 - 0.5 = 2.35.
@@ -672,8 +672,8 @@ namespace Jukebox.LimbusCompany {
                         score += 2f;
                     }
                     // 降分未知来源的环境/坦克拖尾音效
-                    if (cn.Contains("drone") || cn.Contains("ambiance") || cn.Contains("ambient")
-                        || cn.Contains("tension") || cn.Contains("calm")) {
+                    if (clipName.Contains("drone") || clipName.Contains("ambiance") || clipName.Contains("ambient")
+                        || clipName.Contains("tension") || clipName.Contains("calm")) {
                         score -= 0.5f;
                     }
                     if (score > bestScore) {

@@ -441,7 +441,7 @@ namespace Jukebox.LimbusCompany
 
         private void UpdateGlitchEffect(LimbusCompanyLyricsSettings s, float dt)
         {
-            if (!UpdateGlitchBurst(s, out float gi, out _) || _shownText == null)
+            if (!UpdateGlitchBurst(s, out float intensity, out _) || _shownText == null)
             {
                 HideGlitchGhosts();
                 return;
@@ -450,12 +450,12 @@ namespace Jukebox.LimbusCompany
             // Outside a forced window the random part only moves horizontally, because the
             // vertical term is multiplied by 0.
             Vector2 jitter = _glitchOffset * (forced ? 1.5f : 1f) + new Vector2(
-                UnityEngine.Random.Range(-0.6f, 0.6f) * gi * (forced ? 8f : 1f),
+                UnityEngine.Random.Range(-0.6f, 0.6f) * intensity * (forced ? 8f : 1f),
                 UnityEngine.Random.Range(-0.3f, 0.3f) * (forced ? 10f : 0f));
 
-            // At gi 0.5 the alpha is 0.40, and a forced window raises it to 0.72. It is clamped to
+            // At intensity 0.5 the alpha is 0.40, and a forced window raises it to 0.72. It is clamped to
             // 1.
-            float mainAlpha = Mathf.Clamp01(Mathf.Lerp(0.18f, 0.62f, gi) * (forced ? 1.8f : 1f));
+            float mainAlpha = Mathf.Clamp01(Mathf.Lerp(0.18f, 0.62f, intensity) * (forced ? 1.8f : 1f));
             SyncGlitchGhost(_glitchMainR, _text, _glitchMainRGroup, jitter, mainAlpha, new Color(1f, 0.12f, 0.12f, 1f));
             // Cyan uses the opposite offset, so the two channels sit on either side of the line.
             SyncGlitchGhost(_glitchMainC, _text, _glitchMainCGroup, -jitter, mainAlpha, new Color(0.12f, 1f, 1f, 1f));

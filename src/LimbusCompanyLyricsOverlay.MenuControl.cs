@@ -44,8 +44,8 @@ namespace Jukebox.LimbusCompany
         private TextMeshProUGUI _categoryStatusText;
         // 快捷键改绑：按 1-8 选要改哪个
         private int _bgmRebindStage; // 0 普通 / 1 等待选动作 / 2 等待新按键
-        private int _bgmRebindAction; // 正在改的动作（见 BgmKeyNames）
-        private int _bgmPage; // 0 主菜单 / 1 曲目列表 / 2 内置 Settings / 3 快捷键设置
+        private int _bgmRebindAction; // 正在改的动作（见 ActionNames）
+        private int _bgmPage; // 0 音乐 / 1 歌词设置 / 2 显示 / 3 预设
         private int _bgmListOffset;
         private LimbusCompanyLocalization _settingsUi;
 

@@ -190,7 +190,7 @@ namespace Jukebox.LimbusCompany
             // row height 104 and gap 31.2. Scale stays within 0.65–1.5 and coverSize within 8–180.
             float scale = Mathf.Clamp(canvasHeight / 1080f, 0.65f, 1.5f);
             float coverSize = Mathf.Clamp(Mathf.Clamp(s.CoverSize, 10f, 120f) * scale, 8f, 180f);
-            float dividerHeight = coverSize * 1.3f;
+            float rowHeight = coverSize * 1.3f;
 
             // Text, font and size are reset only when one of them changes. ForceMeshUpdate makes
             // preferredWidth below reflect the new text in this same frame. coverSize doubles as
@@ -213,7 +213,7 @@ namespace Jukebox.LimbusCompany
                 _npArtist.ForceMeshUpdate();
             }
 
-            float dividerWidth = Mathf.Max(6f, dividerHeight * 0.3f);
+            float columnGap = Mathf.Max(6f, rowHeight * 0.3f);
             // Columns are capped at 45% and 30% of the canvas width; longer text is cut with an
             // ellipsis by the overflow mode set at creation.
             float titlePref = title.Length > 0 ? Mathf.Min(_npTitle.preferredWidth, canvasWidth * 0.45f) : 0f;
@@ -221,9 +221,9 @@ namespace Jukebox.LimbusCompany
             // Row width is the square frame plus a gap and a width for each non-empty column.
             // Example: height 52, gap 15.6, title 200 and artist 100 give 52 + 215.6 + 115.6 =
             // 383.2.
-            float totalWidth = dividerHeight +
-                               (titlePref > 0f ? dividerWidth + titlePref : 0f) +
-                               (artistPref > 0f ? dividerWidth + artistPref : 0f);
+            float totalWidth = rowHeight +
+                               (titlePref > 0f ? columnGap + titlePref : 0f) +
+                               (artistPref > 0f ? columnGap + artistPref : 0f);
 
             // Stored positions are percentages of canvas size. For Y, 0 maps to half the height
             // above centre, 50 to centre and 100 to half the height below. Example: height 1080
@@ -237,8 +237,8 @@ namespace Jukebox.LimbusCompany
             float coverLeft = Mathf.Clamp(coverX, 12f, maxCoverLeft);
 
             // Keeps the row's half height plus a 12 margin inside the canvas vertically.
-            float maxY = canvasHeight / 2f - dividerHeight / 2f - 12f;
-            float minY = -canvasHeight / 2f + dividerHeight / 2f + 12f;
+            float maxY = canvasHeight / 2f - rowHeight / 2f - 12f;
+            float minY = -canvasHeight / 2f + rowHeight / 2f + 12f;
             coverY = Mathf.Clamp(coverY, minY, maxY);
 
             // The clamped position is written back so the setting stays in the reachable range.
@@ -248,34 +248,34 @@ namespace Jukebox.LimbusCompany
             s.CoverPosY = canvasHeight > 1f ? (0.5f - coverY / canvasHeight) * 100f : 0f;
 
             RectTransform rootRt = _npRoot.GetComponent<RectTransform>();
-            rootRt.sizeDelta = new Vector2(totalWidth, dividerHeight);
+            rootRt.sizeDelta = new Vector2(totalWidth, rowHeight);
             rootRt.anchoredPosition = new Vector2(coverLeft + totalWidth / 2f, coverY);
 
             RectTransform frameRt = _npFrameImage.GetComponent<RectTransform>();
-            frameRt.sizeDelta = new Vector2(dividerHeight, dividerHeight);
-            frameRt.anchoredPosition = new Vector2(-totalWidth / 2f + dividerHeight / 2f, 0f);
+            frameRt.sizeDelta = new Vector2(rowHeight, rowHeight);
+            frameRt.anchoredPosition = new Vector2(-totalWidth / 2f + rowHeight / 2f, 0f);
 
             // Example: row height 52 gives a margin of 3.12, so the cover is 45.76 square.
-            float imageMargin = Mathf.Clamp(dividerHeight * 0.06f, 1.5f, 6f);
+            float imageMargin = Mathf.Clamp(rowHeight * 0.06f, 1.5f, 6f);
             RectTransform coverRt = _npCoverImage.GetComponent<RectTransform>();
-            coverRt.sizeDelta = new Vector2(dividerHeight - imageMargin * 2f, dividerHeight - imageMargin * 2f);
+            coverRt.sizeDelta = new Vector2(rowHeight - imageMargin * 2f, rowHeight - imageMargin * 2f);
             coverRt.anchoredPosition = Vector2.zero;
 
-            float columnLeft = -totalWidth / 2f + dividerHeight;
+            float columnLeft = -totalWidth / 2f + rowHeight;
 
             RectTransform titleRt = _npTitle.GetComponent<RectTransform>();
             if (titlePref > 0f)
             {
-                titleRt.sizeDelta = new Vector2(titlePref, dividerHeight);
-                titleRt.anchoredPosition = new Vector2(columnLeft + dividerWidth + titlePref / 2f, 0f);
-                columnLeft += dividerWidth + titlePref;
+                titleRt.sizeDelta = new Vector2(titlePref, rowHeight);
+                titleRt.anchoredPosition = new Vector2(columnLeft + columnGap + titlePref / 2f, 0f);
+                columnLeft += columnGap + titlePref;
             }
 
             RectTransform artistRt = _npArtist.GetComponent<RectTransform>();
             if (artistPref > 0f)
             {
-                artistRt.sizeDelta = new Vector2(artistPref, dividerHeight);
-                artistRt.anchoredPosition = new Vector2(columnLeft + dividerWidth + artistPref / 2f, 0f);
+                artistRt.sizeDelta = new Vector2(artistPref, rowHeight);
+                artistRt.anchoredPosition = new Vector2(columnLeft + columnGap + artistPref / 2f, 0f);
             }
 
             if (_npFrameImage != null)
@@ -605,12 +605,12 @@ namespace Jukebox.LimbusCompany
 
                 // With no main subtitle, this probes the audio name once and the retry below is
                 // skipped.
-                string transPathStr = FindTranslationSidecar(main ?? audio);
+                string translationPath = FindTranslationSidecar(main ?? audio);
                 // 按主字幕名找不到翻译时，再用音频文件名探一次。
-                if (transPathStr == null && main != null)
-                    transPathStr = FindTranslationSidecar(audio);
-                if (transPathStr != null)
-                    _bgmTranslationTrack = JukeboxCore.Subtitles.SubtitleParser.FromFile(new FileInfo(transPathStr));
+                if (translationPath == null && main != null)
+                    translationPath = FindTranslationSidecar(audio);
+                if (translationPath != null)
+                    _bgmTranslationTrack = JukeboxCore.Subtitles.SubtitleParser.FromFile(new FileInfo(translationPath));
 
                 LimbusCompanyLyrics.Log?.LogInfo(
                     $"关卡歌词: {main?.FullName ?? "(无)"} (主 {_bgmSubtitleTrack.Lines.Count} 行 / 翻译 {_bgmTranslationTrack.Lines.Count} 行)");

@@ -21,7 +21,7 @@ namespace Jukebox.LimbusCompany
 
         private int _translationIndex = -1;
 
-        private Vector2 RandomMainPosition(LimbusCompanyLyricsSettings s, float width, float height)
+        private Vector2 ChooseMainPosition(LimbusCompanyLyricsSettings s, float width, float height)
         {
             string anchor = LimbusCompanyLyricsSettings.NormalizeAnchor(s.PositionAnchor);
             if (anchor != "random")
@@ -96,7 +96,7 @@ namespace Jukebox.LimbusCompany
             return ClampToScreen(position);
         }
 
-        private Vector2 RandomTranslationPosition(LimbusCompanyLyricsSettings s, float width, float height)
+        private Vector2 ChooseTranslationPosition(LimbusCompanyLyricsSettings s, float width, float height)
         {
             Vector2 half = RotatedHalf(_transHalfExtents, _transAngle);
             float minX = -width * 0.5f + half.x + 16f;
@@ -139,8 +139,8 @@ namespace Jukebox.LimbusCompany
             // 倾斜角在候选布局之前抽出来: 候选位置的避让碰撞盒需要知道选词框的真实翻转尺寸。
             _lineAngle = s.RandomAngle ? UnityEngine.Random.Range(s.AngleMin, s.AngleMax) : 0f;
 
-            // 选位同时规避最近句子的残影盒与尺寸盒(见 RandomMainPosition)。
-            Vector2 position = RandomMainPosition(s, width, height);
+            // 选位同时规避最近句子的残影盒与尺寸盒(见 ChooseMainPosition)。
+            Vector2 position = ChooseMainPosition(s, width, height);
 
             _basePosition = position;
             _mainCurrentPosition = position;
@@ -454,7 +454,7 @@ namespace Jukebox.LimbusCompany
             // 翻译只放在独立随机区间, 与当前主歌词重叠时挪到其上方。
             // The other modes start from that candidate: auto resolves it against recent lines and
             // the main line; mirror, below and custom follow the main line while one shows.
-            Vector2 position = RandomTranslationPosition(s, width, height);
+            Vector2 position = ChooseTranslationPosition(s, width, height);
             string mode = LimbusCompanyLyricsSettings.NormalizeMode(s.AntiOverlapMode);
             if (mode == "auto")
             {
@@ -597,7 +597,7 @@ namespace Jukebox.LimbusCompany
             // direction (down or left) is tried first.
             for (int n = 1; n <= 12; n++)
             {
-                foreach (float sign in VerticalDirections)
+                foreach (float sign in StepDirections)
                 {
                     var p = ClampToScreen(new Vector2(candidate.x, candidate.y + sign * ySteps * n), half, angle);
                     if (Consider(p)) return p;
@@ -605,10 +605,8 @@ namespace Jukebox.LimbusCompany
             }
             for (int n = 1; n <= 8; n++)
             {
-                foreach (float sign in VerticalDirections)
+                foreach (float sign in StepDirections)
                 {
-                    // VerticalDirections only supplies the -1/+1 signs, so it serves the
-                    // horizontal pass too.
                     var p = ClampToScreen(new Vector2(candidate.x + sign * xSteps * n, candidate.y), half, angle);
                     if (Consider(p)) return p;
                 }
@@ -762,7 +760,7 @@ namespace Jukebox.LimbusCompany
             "cover", "folder", "front", "album", "artwork", "albumart", "thumb", "jacket", "pak",
         };
 
-        private static readonly float[] VerticalDirections = { -1f, 1f };
+        private static readonly float[] StepDirections = { -1f, 1f };
 
         private sealed class RecentPlacement
         {

@@ -305,7 +305,7 @@ namespace Jukebox.LimbusCompany
                 // changed. The line's own record is swapped for the new one, so it does not count
                 // against the line.
                 _recent.RemoveAll(p => p.Position == _basePosition);
-                _basePosition = RandomMainPosition(s, worldWidth, worldHeight);
+                _basePosition = ChooseMainPosition(s, worldWidth, worldHeight);
                 AddRecent(_basePosition, _halfExtents, _lineAngle);
                 _mainCurrentPosition = _basePosition;
                 _rect.anchoredPosition = _basePosition;
