@@ -307,7 +307,7 @@ namespace Jukebox.LimbusCompany
 
             // Title and page tabs.
             CreateLabel(rect, "Title", L("LYRICS SETTINGS", "歌词设置"), new Vector2(0f, 296f), new Vector2(500f, 40f), 24f, TextAlignmentOptions.Midline);
-            CreateLabel(rect, "Subtitle", "Jukebox LimbusCompany v3.0.1", new Vector2(0f, 270f), new Vector2(500f, 20f), 13f, TextAlignmentOptions.Midline);
+            CreateLabel(rect, "Subtitle", "Jukebox LimbusCompany v" + LimbusCompanyLyrics.Version, new Vector2(0f, 270f), new Vector2(500f, 20f), 13f, TextAlignmentOptions.Midline);
             // Tabs are 80 wide and 82 apart, centered from -205 to 205, which leaves 2 px between
             // them. Their order matches the _page numbering and the ResetCurrentPage switch.
             CreateButtonAt(rect, "TabLayout", L("LAYOUT", "位置"), new Vector2(-205f, 236f), new Vector2(80f, 28f), () => SwitchPage(0));

@@ -137,12 +137,10 @@ namespace Jukebox.LimbusCompany {
                         return;
                     }
                     PropertyInfo instProp = null;
-                    // The loop does its work in the iterator clause and has an empty body. It
-                    // walks base types until one exposes a static Instance property.
-                    for (Type cur = t; cur != null && instProp == null;
+                    // Walks base types until one exposes a static Instance property.
+                    for (Type cur = t; cur != null && instProp == null; cur = cur.BaseType) {
                         instProp = cur.GetProperty("Instance",
-                            BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy),
-                        cur = cur.BaseType) {
+                            BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
                     }
                     _musicManagerInstance = instProp?.GetValue(null);
                     if (_musicManagerInstance == null) {
@@ -266,7 +264,8 @@ namespace Jukebox.LimbusCompany {
                     return _musicThemesCache;
                 }
                 PropertyInfo instanceProp = null;
-                for (Type current = musicManagerType; current != null && instanceProp == null; instanceProp = current.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy), current = current.BaseType) {
+                for (Type current = musicManagerType; current != null && instanceProp == null; current = current.BaseType) {
+                    instanceProp = current.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
                 }
                 object manager = instanceProp?.GetValue(null);
                 // The scene search for the manager runs at most once per second. Between searches,
@@ -294,7 +293,7 @@ namespace Jukebox.LimbusCompany {
                 foreach (string name in new[] { "cleanTheme", "battleTheme", "bossTheme", "targetTheme" }) {
                     FieldInfo f = musicManagerType.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     AudioSource src = f?.GetValue(manager) as AudioSource;
-                    if (src != null && src != null && !sources.Contains(src)) {
+                    if (src != null && !sources.Contains(src)) {
                         sources.Add(src);
                     }
                 }
@@ -494,8 +493,7 @@ namespace Jukebox.LimbusCompany {
             }
             _currentLevelKey = key;
             EnsureLevelBgmMap();
-            HashSet<string> set;
-            _currentLevelHasMap = _levelBgmMap != null && _levelBgmMap.TryGetValue(key, out set);
+            _currentLevelHasMap = _levelBgmMap != null && _levelBgmMap.ContainsKey(key);
             if (_currentLevelHasMap) {
                 _currentLevelBgmNames = new HashSet<string>(_levelBgmMap[key], StringComparer.OrdinalIgnoreCase);
             }
@@ -570,7 +568,7 @@ namespace Jukebox.LimbusCompany {
             }
             // fallback 规则：标题以场景编号开头（如 "1-6 ..."、"p-9(2) ..."），
             // 且不是临时/transition/gong 等效果音 → 视为关卡自带主题 BGM
-            return System.Text.RegularExpressions.Regex.IsMatch(n, "(^|[^0-9a-z])([0-9]+-[0-9a-z]+|[0-9]+-[se]|p-[0-9]+)($|[^0-9a-z])");
+            return Regex.IsMatch(n, "(^|[^0-9a-z])([0-9]+-[0-9a-z]+|[0-9]+-[se]|p-[0-9]+)($|[^0-9a-z])");
         }
 
         /// <summary>
@@ -601,7 +599,7 @@ namespace Jukebox.LimbusCompany {
                         AudioClip clip = f?.GetValue(c) as AudioClip;
                         // HashSet.Add is true only for a new clip, so the log lists only clips
                         // first seen in this scan. It is written only when that list changes.
-                        if (clip != null && clip != null && _musicChangerClips.Add(clip)) {
+                        if (clip != null && _musicChangerClips.Add(clip)) {
                             names.Add(clip.name);
                         }
                     }
@@ -654,7 +652,7 @@ namespace Jukebox.LimbusCompany {
                         || (!_currentLevelHasMap && IsOstBgmClip(src.clip)); // fallback：关卡表未命中时保留 OST 名称判定
                     // Diagnostics hold at most 16 candidates, including rejected ones.
                     if (top.Count < 16) {
-                        top.Add(src.gameObject.name + "|" + "clip=" + (src.clip?.name ?? "(null)") + "|" + "len=" + len.ToString("0.0") + "|" + "loop=" + src.loop + "|" + "vol=" + src.volume.ToString("0.00") + "|" + "play=" + src.isPlaying + "|" + "bgm=" + isOst + "|" + "level=" + isLevel + "|" + "changer=" + isChanger);
+                        top.Add(src.gameObject.name + "|clip=" + (src.clip?.name ?? "(null)") + "|len=" + len.ToString("0.0") + "|loop=" + src.loop + "|vol=" + src.volume.ToString("0.00") + "|play=" + src.isPlaying + "|bgm=" + isOst + "|level=" + isLevel + "|changer=" + isChanger);
                     }
                     if (!isOst) {
                         continue;
@@ -685,7 +683,7 @@ namespace Jukebox.LimbusCompany {
                     LimbusCompanyLyrics.Log?.LogInfo("BGM 候选(未选中): " + string.Join("; ", top));
                 }
                 else if (best != null) {
-                    LimbusCompanyLyrics.Log?.LogInfo("BGM 候选: " + best.gameObject.name + "|" + "clip=" + (best.clip?.name ?? "(null)") + "|" + "len=" + best.clip.length.ToString("0.0") + "|" + "loop=" + best.loop + "|" + "vol=" + best.volume.ToString("0.00"));
+                    LimbusCompanyLyrics.Log?.LogInfo("BGM 候选: " + best.gameObject.name + "|clip=" + (best.clip?.name ?? "(null)") + "|len=" + best.clip.length.ToString("0.0") + "|loop=" + best.loop + "|vol=" + best.volume.ToString("0.00"));
                 }
             }
             catch (Exception ex) {

@@ -7,8 +7,6 @@ using Jukebox.LimbusCompany;
 
 namespace Jukebox.LimbusCompany
 {
-    #region UI & Logic
-
     public partial class LimbusCompanyLyricsOverlay : MonoBehaviour
     {
         /// <summary>
@@ -92,8 +90,6 @@ namespace Jukebox.LimbusCompany
                 if (ghost.Text != null) ghost.Text.text = string.Empty;
             }
         }
-
-        #endregion
 
         private void BeginLine(string contents)
         {

@@ -487,7 +487,7 @@ namespace Jukebox.LimbusCompany
                 foreach (string ext in exts)
                 {
                     string[] files = Directory.GetFiles(dir, "*" + ext);
-                    System.Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+                    Array.Sort(files, StringComparer.OrdinalIgnoreCase);
                     foreach (string f in files)
                     {
                         Sprite sprite = CreateSpriteFromFile(f);
@@ -532,7 +532,7 @@ namespace Jukebox.LimbusCompany
                 if (!texture.LoadImage(data))
                 {
                     LimbusCompanyLyrics.Log?.LogWarning(
-                        $"曲绘解码失败: LoadImage=false, bytes=" + (data?.Length ?? 0));
+                        $"曲绘解码失败: LoadImage=false, bytes={data.Length}");
                     // Destroyed on failure because the caller receives only a sprite and could not
                     // free this texture.
                     UnityEngine.Object.Destroy(texture);

@@ -199,10 +199,9 @@ namespace Jukebox.LimbusCompany
                     // Thickness is 55% of each bar's share of the inner circle. Example: a 1080
                     // short side gives innerR 302.4, and with 64 bars that is about 16.3.
                     float barThick = Mathf.Max(1.5f, Mathf.PI * 2f * innerR / activeBars * 0.55f);
-                    float maxLen2 = barEdgeRoom;
                     // Edge mode ignores VisualizerSize. Length spans the room between the inner
                     // circle and the border, with a 12% floor so quiet bars stay visible.
-                    float barLen = maxLen2 * Mathf.Lerp(0.12f, 1f, Mathf.Clamp01(level));
+                    float barLen = barEdgeRoom * Mathf.Lerp(0.12f, 1f, Mathf.Clamp01(level));
                     rt.pivot = new Vector2(0.5f, 0f);
                     rt.anchoredPosition = dir * edgeR;
                     rt.sizeDelta = new Vector2(barThick, barLen);

@@ -303,8 +303,7 @@ namespace Jukebox.LimbusCompany
             {
                 return fallback;
             }
-            Color color;
-            if (!ColorUtility.TryParseHtmlString(hex, out color))
+            if (!ColorUtility.TryParseHtmlString(hex, out Color color))
             {
                 return fallback;
             }
