@@ -1,17 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using JukeboxCore.Subtitles;
 using JukeboxCore.Utils;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.UI;
 
 namespace Jukebox.LimbusCompany {
     public partial class LimbusCompanyLyricsOverlay : MonoBehaviour {

@@ -1,9 +1,6 @@
-using BepInEx;
-using Jukebox;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using Jukebox.LimbusCompany;
 
 namespace Jukebox.LimbusCompany
 {

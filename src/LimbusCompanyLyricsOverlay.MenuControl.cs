@@ -1,20 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using BepInEx;
-using Jukebox;
-using Jukebox.LimbusCompany;
-using JukeboxCore;
 using JukeboxCore.Utils;
-using Newtonsoft.Json;
-using TagLibFile = TagLib.File;
-using TagLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
-using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 

@@ -1,11 +1,6 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.IO;
-using BepInEx;
-using BepInEx.Logging;
-using Jukebox.Components;
-using Newtonsoft.Json;
 using TagLibFile = TagLib.File;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Jukebox.Components;
 using Jukebox.UI.Subtitles;
 using JukeboxCore.Subtitles;
 using JukeboxCore.Songs.Models;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace Jukebox.LimbusCompany

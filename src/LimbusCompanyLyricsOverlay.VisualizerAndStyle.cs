@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using Jukebox.Components;
 using Jukebox.UI.Subtitles;
-using JukeboxCore.Songs.Interfaces;
-using JukeboxCore.Songs.Models;
-using JukeboxCore.Subtitles;
 using TMPro;
-using TagLib;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace Jukebox.LimbusCompany
 {
