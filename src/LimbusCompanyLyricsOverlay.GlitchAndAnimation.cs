@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
+using TMPro;
 using UnityEngine;
 
 namespace Jukebox.LimbusCompany
@@ -136,7 +137,7 @@ namespace Jukebox.LimbusCompany
             to.localScale = from.localScale;
         }
 
-        private TMPro.TextMeshProUGUI CreateGlitchGhost(TMPro.TMP_Text source, string name, Color color, out CanvasGroup group)
+        private TextMeshProUGUI CreateGlitchGhost(TMP_Text source, string name, Color color, out CanvasGroup group)
         {
             group = null;
             if (source == null) return null;
@@ -153,12 +154,12 @@ namespace Jukebox.LimbusCompany
             group.interactable = false;
             group.blocksRaycasts = false;
 
-            var text = go.AddComponent<TMPro.TextMeshProUGUI>();
+            var text = go.AddComponent<TextMeshProUGUI>();
             text.raycastTarget = false;
             text.richText = false;
             text.enableWordWrapping = false;
-            text.overflowMode = TMPro.TextOverflowModes.Overflow;
-            text.alignment = TMPro.TextAlignmentOptions.Center;
+            text.overflowMode = TextOverflowModes.Overflow;
+            text.alignment = TextAlignmentOptions.Center;
             text.enableAutoSizing = false;
             text.color = color;
             text.text = string.Empty;
@@ -175,7 +176,7 @@ namespace Jukebox.LimbusCompany
             _glitchTransC = CreateGlitchGhost(_transText, "GlitchTransC", cyan, out _glitchTransCGroup);
         }
 
-        private static void SyncGlitchGhost(TMPro.TextMeshProUGUI ghost, TMPro.TMP_Text source, CanvasGroup group, Vector2 offset, float alpha, Color color)
+        private static void SyncGlitchGhost(TextMeshProUGUI ghost, TMP_Text source, CanvasGroup group, Vector2 offset, float alpha, Color color)
         {
             if (ghost == null || group == null) return;
             if (source == null)
