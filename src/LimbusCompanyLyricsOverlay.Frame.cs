@@ -24,7 +24,7 @@ namespace Jukebox.LimbusCompany
         private float _pendingAt;
         private Vector2 _lastBasePosition;
         private Vector2 _lastHalfExtents;
-#pragma warning disable CS0414 // written by the placement code, read by nothing yet
+#pragma warning disable CS0414 // written by the placement code and never read
         private bool _hasLastPosition;
 #pragma warning restore CS0414
 

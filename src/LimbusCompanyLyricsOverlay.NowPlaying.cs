@@ -1,6 +1,9 @@
 using System;
 using System.Collections;
 using System.IO;
+using JukeboxCore.Songs.Models;
+using JukeboxCore.Subtitles;
+using JukeboxCore.Utils;
 using TagLibFile = TagLib.File;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -139,7 +142,7 @@ namespace Jukebox.LimbusCompany
                 return;
             }
 
-            JukeboxCore.Songs.Models.JukeboxSong song = _player?.State?.Song;
+            JukeboxSong song = _player?.State?.Song;
             bool hasGameMusic = _player?.Source != null && _player.Source.isPlaying && song != null;
             bool hasBgm = BgmReplacing && !string.IsNullOrEmpty(_bgmCurrentPath);
 
@@ -581,8 +584,8 @@ namespace Jukebox.LimbusCompany
         {
             // Reset first, so a missing or unreadable subtitle never leaves the previous track's
             // lines in place. -1 means no line has been found yet.
-            _bgmSubtitleTrack = JukeboxCore.Subtitles.SubtitleTrack.Empty;
-            _bgmTranslationTrack = JukeboxCore.Subtitles.SubtitleTrack.Empty;
+            _bgmSubtitleTrack = SubtitleTrack.Empty;
+            _bgmTranslationTrack = SubtitleTrack.Empty;
             _bgmSubtitleIndex = -1;
             _bgmTranslationIndex = -1;
             _bgmSubtitleText = null;
@@ -596,7 +599,7 @@ namespace Jukebox.LimbusCompany
                 var audio = new FileInfo(path);
                 FileInfo main = FindMainSrt(audio);
                 if (main != null)
-                    _bgmSubtitleTrack = JukeboxCore.Subtitles.SubtitleParser.FromFile(main);
+                    _bgmSubtitleTrack = SubtitleParser.FromFile(main);
 
                 // With no main subtitle, this probes the audio name once and the retry below is
                 // skipped.
@@ -605,7 +608,7 @@ namespace Jukebox.LimbusCompany
                 if (translationPath == null && main != null)
                     translationPath = FindTranslationSidecar(audio);
                 if (translationPath != null)
-                    _bgmTranslationTrack = JukeboxCore.Subtitles.SubtitleParser.FromFile(new FileInfo(translationPath));
+                    _bgmTranslationTrack = SubtitleParser.FromFile(new FileInfo(translationPath));
 
                 LimbusCompanyLyrics.Log?.LogInfo(
                     $"关卡歌词: {main?.FullName ?? "(无)"} (主 {_bgmSubtitleTrack.Lines.Count} 行 / 翻译 {_bgmTranslationTrack.Lines.Count} 行)");
@@ -619,7 +622,7 @@ namespace Jukebox.LimbusCompany
         /// <summary>主字幕：优先同名 sidecar，其次与文件夹同名的 .srt，最后取文件夹内第一个非翻译 .srt。</summary>
         private static FileInfo FindMainSrt(FileInfo audio)
         {
-            FileInfo primary = JukeboxCore.Subtitles.SubtitleFiles.MainSidecar(audio);
+            FileInfo primary = SubtitleFiles.MainSidecar(audio);
             if (primary != null && primary.Exists)
                 return primary;
 
@@ -756,7 +759,7 @@ namespace Jukebox.LimbusCompany
             // Rooted paths are used as given; relative ones resolve against the music folder.
             string fullPath = Path.IsPathRooted(relativePath)
                 ? relativePath
-                : Path.Combine(JukeboxCore.Utils.PathsUtils.MusicPath, relativePath);
+                : Path.Combine(PathsUtils.MusicPath, relativePath);
             if (!File.Exists(fullPath))
             {
                 BgmStatus = "file not found: " + relativePath;
