@@ -517,14 +517,14 @@ namespace Jukebox.LimbusCompany
             Vector2? bestAnyMainFree = null;
             float bestAnyScore = float.MinValue;
 
-            float MaxSeparationFromRecent(Vector2 p)
+            float SeparationFromNearestRecent(Vector2 p)
             {
                 // With no recent placements every candidate scores the same large value, so the
                 // first one considered wins.
                 if (_recent.Count == 0)
                     return 999999f;
                 Vector2 own = RotatedHalf(half, angle);
-                float best = float.MaxValue;
+                float nearest = float.MaxValue;
                 foreach (RecentPlacement other in _recent)
                 {
                     Vector2 otherHalf = RotatedHalf(other.Half, other.Angle);
@@ -533,10 +533,10 @@ namespace Jukebox.LimbusCompany
                     // Boxes are apart when either axis shows a positive gap, so the larger axis
                     // gap is the separation. The nearest recent box sets the score.
                     float sep = Mathf.Max(gapX, gapY);
-                    if (sep < best)
-                        best = sep;
+                    if (sep < nearest)
+                        nearest = sep;
                 }
-                return best;
+                return nearest;
             }
 
             bool OverlapsFreshRecent(Vector2 p)
@@ -559,7 +559,7 @@ namespace Jukebox.LimbusCompany
                 p = ClampToScreen(p, half, angle);
                 if (hasExtra && RectOverlaps(p, half, angle, extraPos, extraHalf, extraAngle, 12f))
                     return false;
-                float free = MaxSeparationFromRecent(p);
+                float free = SeparationFromNearestRecent(p);
                 // This runs before the freshness check so that a fallback exists even when every
                 // candidate touches a fresh placement.
                 if (bestAnyMainFree is null || free > bestAnyScore)
