@@ -50,7 +50,7 @@ namespace Jukebox.LimbusCompany
         private float _nextConfigCheck;
         private float _nextOverlapCheck;
         private float _nextTextScan;
-        private string _lastOtherText;
+        private string _lastDuplicatedText;
         private float _nextPanelScan;
         private float _nextPanelLog;
 

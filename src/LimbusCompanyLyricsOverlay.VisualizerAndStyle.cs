@@ -563,8 +563,7 @@ namespace Jukebox.LimbusCompany
                 // below by their invalid scene.
                 _allTexts = Resources.FindObjectsOfTypeAll<TMP_Text>();
             }
-            string otherText = _shownText;
-            if (!string.IsNullOrEmpty(otherText) && _lastOtherText != otherText)
+            if (!string.IsNullOrEmpty(_shownText) && _lastDuplicatedText != _shownText)
             {
                 foreach (TMP_Text t in _allTexts)
                 {
@@ -577,11 +576,11 @@ namespace Jukebox.LimbusCompany
                     // second copy.
                     if (objName == "LyricGhost" || (objName != null && objName.StartsWith("Glitch", StringComparison.Ordinal)))
                         continue;
-                    if (string.IsNullOrEmpty(t.text) || t.text.IndexOf(otherText, StringComparison.Ordinal) < 0)
+                    if (string.IsNullOrEmpty(t.text) || t.text.IndexOf(_shownText, StringComparison.Ordinal) < 0)
                         continue;
                     // Recorded only on a match, so each line is warned about at most once. A line
                     // with no match is rescanned every second.
-                    _lastOtherText = otherText;
+                    _lastDuplicatedText = _shownText;
                     LimbusCompanyLyrics.Log?.LogWarning(
                         $"检测到另一处相同歌词文本 \"{t.text}\" 来自 {t.gameObject.name}");
                     break;
